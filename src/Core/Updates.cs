@@ -41,13 +41,14 @@ public sealed class SignatureUpdater
                 feeds.Add(new(feed.Name, false, 0, ex.Message));
             }
         }
-        if (feeds.Any(f => f.Ok))
+        var report = new UpdateReport(feeds, domains.Count, hashes.Count, DateTime.Now - start);
+        if (report.AnySuccess)
         {
             Directory.CreateDirectory(AppPaths.Data);
             File.WriteAllLines(Path.Combine(AppPaths.Data, "domains.txt"), domains);
             File.WriteAllLines(Path.Combine(AppPaths.Data, "hashes.txt"), hashes);
             File.WriteAllText(StatePath, JsonSerializer.Serialize(new UpdateState(DateTime.Now)));
         }
-        return new(feeds, domains.Count, hashes.Count, DateTime.Now - start);
+        return report;
     }
 }

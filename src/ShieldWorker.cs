@@ -49,6 +49,7 @@ public sealed class ShieldWorker : BackgroundService
         catch (Exception ex)
         {
             ShieldLog.Log(EventKind.Error, "Service", "The service could not start", ex.ToString());
+            throw;
         }
         return Task.CompletedTask;
     }
